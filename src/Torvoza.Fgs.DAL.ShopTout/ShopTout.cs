@@ -35,7 +35,7 @@ namespace Torvoza.Fgs.DAL
             sb.AppendLine("");
             sb.AppendLine("SELECT c.*, vgc.Color ");
             sb.AppendLine("FROM ShopToutDetail c ");
-            sb.AppendLine("     INNER JOIN ShopToutGoods b ON b.Goods_No = c.Goods_No ");
+            sb.AppendLine("     INNER JOIN ShopToutGoods b ON b.ShopToutGoodsID = c.ShopToutGoodsID ");
             sb.AppendLine("     INNER JOIN vGoodsColorID vgc ON vgc.Goods_No = b.Goods_No AND vgc.ColorID = c.ColorID");
             Database db = DatabaseService.NewDatabase();
             DbCommand comm = db.GetSqlStringCommand(sb.ToString());
