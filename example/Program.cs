@@ -13,6 +13,24 @@ using Torvoza.Fgs.DAL;
 namespace Example
 {
     /// <summary>
+    /// The request of the host: the application at "/" in appPath, virtual paths mapped into it
+    /// </summary>
+    public class AppWorkerRequest : SimpleWorkerRequest
+    {
+        private readonly string appPath;
+
+        public AppWorkerRequest(string appPath) : base("/", appPath, "ShopTout.aspx", "", TextWriter.Null)
+        {
+            this.appPath = appPath;
+        }
+
+        public override string MapPath(string path)
+        {
+            return Path.Combine(appPath, path.TrimStart('/'));
+        }
+    }
+
+    /// <summary>
     /// The host's part: the config names the database, then the schema and a little data are made,
     /// HttpContext.Current is set as ASP.NET would, and the main jobs are called.
     /// </summary>
@@ -28,7 +46,7 @@ namespace Example
 
             AppDomain.CurrentDomain.SetData(".appPath", appPath);
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
-            HttpContext.Current = new HttpContext(new SimpleWorkerRequest("/", appPath, "ShopTout.aspx", "", Console.Out));
+            HttpContext.Current = new HttpContext(new AppWorkerRequest(appPath));
 
             using (CentralPlatformServer central = new CentralPlatformServer(ConfigurationManager.AppSettings["CentralAPIUrl"]))
             {

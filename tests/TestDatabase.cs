@@ -16,12 +16,27 @@ using Xunit;
 namespace Torvoza.Fgs.DAL.Tests
 {
     /// <summary>
+    /// The request of the host: the application at "/" in AppPath, virtual paths mapped into it
+    /// </summary>
+    public class AppWorkerRequest : SimpleWorkerRequest
+    {
+        public AppWorkerRequest() : base("/", TestDatabase.AppPath, "ShopTout.aspx", "", TextWriter.Null)
+        {
+        }
+
+        public override string MapPath(string path)
+        {
+            return Path.Combine(TestDatabase.AppPath, path.TrimStart('/'));
+        }
+    }
+
+    /// <summary>
     /// The host's part for the tests: a new database from the schema with sizes, goods and a user,
     /// the central platform stand-in, HttpContext.Current as ASP.NET sets it, and bills made through ShopTout.Save.
     /// </summary>
     public static class TestDatabase
     {
-        public static readonly string AppPath = AppDomain.CurrentDomain.BaseDirectory;
+        public static readonly string AppPath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         public static readonly Database Db;
         public static readonly CentralPlatformServer CentralServer;
 
@@ -38,12 +53,13 @@ namespace Torvoza.Fgs.DAL.Tests
                    INSERT INTO UserRight VALUES ('u1', 'ShowDpPrice') INSERT INTO UserRight VALUES ('u1', 'ShopLoadOutShowBalancePrice')");
             AppDomain.CurrentDomain.SetData(".appPath", AppPath);
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            AppDomain.CurrentDomain.SetData(".:!MonoAspNetHostedApp!:.", "yes");
             CentralServer = new CentralPlatformServer(ConfigurationManager.AppSettings["CentralAPIUrl"]);
         }
 
         public static void SetHttpContext()
         {
-            HttpContext.Current = new HttpContext(new SimpleWorkerRequest("/", AppPath, "ShopTout.aspx", "", TextWriter.Null));
+            HttpContext.Current = new HttpContext(new AppWorkerRequest());
         }
 
         public static int Exec(string sql)
