@@ -267,6 +267,22 @@ namespace SqlServer
             }
         }
 
+        /// <summary>
+        /// Table hints (WITH (UPDLOCK, HOLDLOCK)) are dropped: SQLite takes one writer at a time
+        /// </summary>
+        public override void Visit(NamedTableReference node)
+        {
+            if (node.TableHints.Count == 0) return;
+            int first = node.TableHints[0].FirstTokenIndex;
+            while (tokens[first].TokenType != TSqlTokenType.LeftParenthesis) first--;
+            int before = first - 1;
+            while (tokens[before].TokenType == TSqlTokenType.WhiteSpace) before--;
+            if (tokens[before].TokenType == TSqlTokenType.With) first = before;
+            int last = node.TableHints[node.TableHints.Count - 1].LastTokenIndex;
+            while (tokens[last].TokenType != TSqlTokenType.RightParenthesis) last++;
+            Replace(first, last, "");
+        }
+
         public override void Visit(ColumnDefinition node)
         {
             if (!ddl || node.DataType == null) return;

@@ -24,7 +24,7 @@ namespace Torvoza.Central
         {
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("DECLARE @TaskID INT");
-            sb.AppendLine("SELECT @TaskID = ISNULL(MAX(TaskID),0) + 1 FROM CentralTask");
+            sb.AppendLine("SELECT @TaskID = ISNULL(MAX(TaskID),0) + 1 FROM CentralTask WITH (UPDLOCK, HOLDLOCK)");
             sb.AppendLine("INSERT INTO CentralTask (TaskID, TaskName, BillID, TaskType, Status, CreateTime)");
             sb.AppendLine("VALUES (@TaskID, @TaskName, @BillID, @TaskType, 0, GETDATE())");
             sb.AppendLine("SELECT @TaskID");

@@ -141,10 +141,11 @@ namespace Torvoza.Common
         /// <summary>
         /// 尺码横向表(S1..Sn)转为纵向表: 其它字段加 Size(尺码), Quantity, 只留数量不为0的行
         /// </summary>
-        public static void GetColDataFromSize(Database db, DbConnection conn, string sizeTableName, string tableName)
+        public static void GetColDataFromSize(Database db, DbConnection conn, string sizeTableName, string tableName, DbTransaction trans = null)
         {
             DbCommand comm = db.GetSqlStringCommand("SELECT * FROM [" + sizeTableName + "] WHERE 1 = 0");
             comm.Connection = conn;
+            comm.Transaction = trans;
             DataTable dt = db.ExecuteDataSet(comm).Tables[0];
 
             StringBuilder fields = new StringBuilder();
@@ -168,6 +169,7 @@ namespace Torvoza.Common
             sb.AppendLine("WHERE ISNULL(A.Quantity,0) <> 0");
             comm = db.GetSqlStringCommand(sb.ToString());
             comm.Connection = conn;
+            comm.Transaction = trans;
             comm.ExecuteNonQuery();
         }
 
@@ -205,7 +207,7 @@ namespace Torvoza.Common
             comm.Transaction = trans;
             comm.ExecuteNonQuery();
 
-            GetColDataFromSize(db, conn, sizeTableName, resultTableName);
+            GetColDataFromSize(db, conn, sizeTableName, resultTableName, trans);
             return resultTableName;
         }
     }
