@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Data.Common;
 using System.IO;
 using System.Linq;
 using Torvoza.Fgs.DAL;
@@ -123,6 +124,7 @@ namespace Torvoza.Fgs.DAL.Tests
             Assert.Equal(8, dt.Rows[0]["Quantity"]);
             Assert.Equal("FD2 abv", dt.Rows[0]["TinShopAbbrev"]);
             Assert.Empty(ShopTout.Find(Condition("ToutShop", "FD1", 1, "__UserNo", "nobody", 1)).Tables[0].Rows);
+            Assert.Equal(new[] { id }, Column(ShopTout.Find(Condition("ShopToutID", id.Substring(3), 0, "TOutShopName", "D1 na", 0)).Tables[0], "ShopToutID"));
         }
 
         [Fact]
@@ -213,6 +215,19 @@ namespace Torvoza.Fgs.DAL.Tests
             Assert.Equal(new[] { "L", "M", "S" }, Column(ds.Tables["DictSize"], "Size").OrderBy(s => s));
             Assert.Equal("PR1 name", ds.Tables["OutCustomerInfo"].Rows[0]["Customer_Na"]);
             Assert.Equal("PR2 name", ds.Tables["InCustomerInfo"].Rows[0]["Customer_Na"]);
+
+            DataSet same = NewBillData("PR1", "PR2", "");
+            AddGoods(same, "3", "G1", "02", 1, 0, 0, 100m, 90m);
+            string sameID = ShopTout.Save(same, false, "", "u1");
+            Exec("INSERT INTO OptionsSet VALUES ('BillPrintGoodsFields', 'Goods_Name')");
+            try
+            {
+                Assert.Equal("衬衫", ShopTout.GetPrintDataByID(sameID).Tables["ShopToutGoods"].Select("Goods_No = 'G1'")[0].GetChildRows("Goods_Info")[0]["Goods_Name"]);
+            }
+            finally
+            {
+                Exec("DELETE FROM OptionsSet WHERE OptionName = 'BillPrintGoodsFields'");
+            }
         }
 
         [Fact]
@@ -307,6 +322,14 @@ namespace Torvoza.Fgs.DAL.Tests
                 dt.Rows.Cast<DataRow>().Select(r => r["LabelNo"] + " " + r["Goods_No"] + " " + r["Size"] + " " + r["Quantity"]).OrderBy(s => s, StringComparer.Ordinal));
             Assert.Equal(100m, dt.Select("LabelNo = 'GL-L1'")[0]["UnitPrice"]);
             Assert.Equal("S2", dt.Select("LabelNo = 'GL-L1'")[0]["FieldName"]);
+            using (DbConnection conn = Db.CreateConnection())
+            {
+                conn.Open();
+                DbTransaction trans = conn.BeginTransaction();
+                string vertical = Torvoza.Common.Generic.GetBillSizeVerticalTable(Db, conn, trans, "ShopTout", "ShopToutGoods", "ShopToutDetail", "ShopToutID", "ShopToutGoodsID", id, 3);
+                trans.Commit();
+                Assert.Equal(5, Scalar("SELECT COUNT(1) FROM [" + vertical + "]"));
+            }
         }
 
         [Fact]

@@ -885,15 +885,15 @@ namespace Torvoza.Fgs.DAL
                             break;
                         case "shoptoutid":
                             sb.AppendFormat(" AND a.ShopToutID {0} @ShopToutID", compareString);
-                            db.AddInParameter(comm, "ShopToutID", DbType.AnsiString, value);
+                            db.AddInParameter(comm, "ShopToutID", DbType.AnsiString, valueString);
                             break;
                         case "shopapplyoutid":
                             sb.AppendFormat(" AND a.ShopApplyOutID {0} @ShopApplyOutID", compareString);
-                            db.AddInParameter(comm, "ShopApplyOutID", DbType.AnsiString, value);
+                            db.AddInParameter(comm, "ShopApplyOutID", DbType.AnsiString, valueString);
                             break;
                         case "manual_id":
                             sb.AppendFormat(" AND a.Manual_ID {0} @Manual_ID", compareString);
-                            db.AddInParameter(comm, "Manual_ID", DbType.AnsiString, value);
+                            db.AddInParameter(comm, "Manual_ID", DbType.AnsiString, valueString);
                             break;
                         case "posted":
                             sb.AppendLine(" AND a.Posted = @Posted");
@@ -913,11 +913,11 @@ namespace Torvoza.Fgs.DAL
                             break;
                         case "tinshopabv":
                             sb.AppendFormat(" AND ct.Abbrev {0} @TinShopAbv", compareString);
-                            db.AddInParameter(comm, "TinShopAbv", DbType.AnsiString, value);
+                            db.AddInParameter(comm, "TinShopAbv", DbType.AnsiString, valueString);
                             break;
                         case "tinshopname":
                             sb.AppendFormat(" AND ct.Customer_Na {0} @TinShopName", compareString);
-                            db.AddInParameter(comm, "TinShopName", DbType.AnsiString, value);
+                            db.AddInParameter(comm, "TinShopName", DbType.AnsiString, valueString);
                             break;
                         case "toutshop":
                             if (value.ToString().Contains("%"))
@@ -933,11 +933,11 @@ namespace Torvoza.Fgs.DAL
                             break;
                         case "toutshopabv":
                             sb.AppendFormat(" AND tos.Abbrev {0} @TOutShopAbv", compareString);
-                            db.AddInParameter(comm, "TOutShopAbv", DbType.AnsiString, value);
+                            db.AddInParameter(comm, "TOutShopAbv", DbType.AnsiString, valueString);
                             break;
                         case "toutshopname":
                             sb.AppendFormat(" AND tos.Customer_Na {0} @TOutShopName", compareString);
-                            db.AddInParameter(comm, "TOutShopName", DbType.AnsiString, value);
+                            db.AddInParameter(comm, "TOutShopName", DbType.AnsiString, valueString);
                             break;
                         case "goods_no":
                             if (value.ToString().Contains("%"))
@@ -972,7 +972,7 @@ namespace Torvoza.Fgs.DAL
                             db.AddInParameter(comm, "PostedDateBegin", DbType.Date, DataConvert.ToDateTime(value));
                             break;
                         case "posteddateend":
-                            sb.AppendLine(" AND a.PostedDate <= @PostDateEnd");
+                            sb.AppendLine(" AND a.PostedDate < @PostDateEnd");
                             db.AddInParameter(comm, "PostDateEnd", DbType.Date, DataConvert.ToDateTime(value).AddDays(1).Date);
                             break;
 
@@ -1767,13 +1767,12 @@ namespace Torvoza.Fgs.DAL
                     int taskID = Task.AddTask(db, conn, trans, "channelAllocOut", shopToutID, Task.TaskType.DeleteBill);
                     Log.Instance.SaveLog("推送中台", string.Format("删除渠道调出:{0},任务ID:{1}", shopToutID, taskID));
                     trans.Commit();
+                    trans = null;
 
                     if (taskID > 0)
                     {
                         CentralAPI.ExecuteTask(taskID);
                     }
-
-                    trans = null;
                 }
                 catch (Exception ex)
                 {
@@ -1952,7 +1951,7 @@ namespace Torvoza.Fgs.DAL
                 DataTable dtGoodsInfo = db.ExecuteDataSet(comm).Tables[0];
                 dtGoodsInfo.TableName = "GoodsInfo";
                 ret.Tables.Add(dtGoodsInfo.Copy());
-                ret.Relations.Add("Goods_Info", ret.Tables["ShopToutGoods"].Columns["Goods_No"], ret.Tables["GoodsInfo"].Columns["Goods_No"]);
+                ret.Relations.Add("Goods_Info", ret.Tables["ShopToutGoods"].Columns["Goods_No"], ret.Tables["GoodsInfo"].Columns["Goods_No"], false);
             }
 
             PluginManager.PluginManager pm = new PluginManager.PluginManager();
