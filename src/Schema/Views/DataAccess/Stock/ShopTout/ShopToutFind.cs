@@ -114,7 +114,7 @@ namespace Torvoza.Fgs.DAL
 
                 sql.AppendLine(manager.GetConditionSQL());
 
-                DatabaseHelper.ExecuteCommand(db, conn as DbConnection, sql.ToString(), manager);
+                DatabaseHelper.ExecuteCommand(db, conn, sql.ToString(), manager);
 
                 #endregion
 
@@ -125,7 +125,7 @@ namespace Torvoza.Fgs.DAL
                 sql.AppendLine(" FROM [" + tableName + "] A");
                 sql.AppendLine(" WHERE EXISTS( SELECT 1 FROM BillPrint ");
                 sql.AppendLine("               WHERE BillType = 'CMoveOut' AND A.ShopToutID = BillNo )");
-                DatabaseHelper.ExecuteCommand(db, conn as DbConnection, sql.ToString());
+                DatabaseHelper.ExecuteCommand(db, conn, sql.ToString());
                 #endregion
 
                 #region 更新的是否有配送收货记录
@@ -135,7 +135,7 @@ namespace Torvoza.Fgs.DAL
                 sql.AppendLine(" WHERE NOT Exists( ");
                 sql.AppendLine("      SELECT ShopToutID FROM ShopTin ");
                 sql.AppendLine("      WHERE 1 = 1 AND [" + tableName + "].ShopToutID = ShopToutID)");
-                DatabaseHelper.ExecuteCommand(db, conn as DbConnection, sql.ToString());
+                DatabaseHelper.ExecuteCommand(db, conn, sql.ToString());
                 #endregion
 
                 #region 更新信息
@@ -144,7 +144,7 @@ namespace Torvoza.Fgs.DAL
                 sql.AppendLine(" UPDATE [" + tableName + "] SET IsInStock = CASE WHEN ISNULL(B.Posted,0) = 1 THEN 1 ELSE 0 END ");
                 sql.AppendLine(" FROM [" + tableName + "] A INNER JOIN  ShopTin B ON A.ShopToutID = B.ShopToutID");
                 sql.AppendLine(" WHERE 1 = 1 ");
-                DatabaseHelper.ExecuteCommand(db, conn as DbConnection, sql.ToString());
+                DatabaseHelper.ExecuteCommand(db, conn, sql.ToString());
                 #endregion
 
                 #region 更新调出总数量和总金额
@@ -167,7 +167,7 @@ namespace Torvoza.Fgs.DAL
                 sql.AppendLine("        GROUP BY A.ShopToutID");
                 sql.AppendLine("    ) B ON A.ShopToutID = B.ShopToutID");
 
-                DatabaseHelper.ExecuteCommand(db, conn as DbConnection, sql.ToString());
+                DatabaseHelper.ExecuteCommand(db, conn, sql.ToString());
                 #endregion
 
                 #region 更新调入总数量
@@ -185,7 +185,7 @@ namespace Torvoza.Fgs.DAL
                 sql.AppendLine("        GROUP BY A.ShopToutID");
                 sql.AppendLine("    ) B ON A.ShopToutID = B.ShopToutID");
 
-                DatabaseHelper.ExecuteCommand(db, conn as DbConnection, sql.ToString());
+                DatabaseHelper.ExecuteCommand(db, conn, sql.ToString());
                 #endregion
 
                 #region 更新差异数
@@ -194,7 +194,7 @@ namespace Torvoza.Fgs.DAL
                         , tableName
                         );
 
-                DatabaseHelper.ExecuteCommand(db, conn as DbConnection, sql1);
+                DatabaseHelper.ExecuteCommand(db, conn, sql1);
                 #endregion
 
                 #region 最后查找
@@ -224,7 +224,7 @@ namespace Torvoza.Fgs.DAL
 
                 sql.AppendLine(" ORDER BY Tout_Date DESC, ShopToutID ASC");
 
-                int rowCount = DatabaseHelper.ExecuteCommand(db, conn as DbConnection, sql.ToString());
+                int rowCount = DatabaseHelper.ExecuteCommand(db, conn, sql.ToString());
                 #endregion
                 
                 return GetResultData(rowCount, "");
