@@ -796,25 +796,16 @@ namespace Torvoza.Fgs.DAL
         /// </summary>
         private static string GetFindSQL(DataSet dsFindCondition, Database db, DbConnection conn, ref DbCommand comm, bool isPage = false)
         {
-            bool existsConditionGoodsTable = false;
             string conditionGoodsTable = string.Empty;
             string userNo = "";
             string custRightTable = "RightCust";
             List<string> columnNames = new List<string>();
 
-            List<string> conditionColumnNames = new List<string>();
             StringBuilder sb = new StringBuilder();
 
             DataTable dtFindCondition = dsFindCondition.Tables[0];
-            string conditionSQL = string.Empty;
             string readTableName = DatabaseService.DataTableToSqlTmpTable(db, conn, dsFindCondition.Tables[0]);
             string relativeTempTable = DatabaseService.NewTempTableName();
-
-            bool existsMainCusstomGoodsConditions_c_G = false; //判断是否存在除查询条件主客户外的其它客户查询条件
-            bool existsMainCusstomGoodsConditions_c_C = false; //判断是否存在除查询条件主客户外的其它客户查询条件
-            bool existsMainCusstomGoodsConditions_c = false; //判断是否存在除查询条件主客户外的其它客户查询条件
-            bool existsMainCusstomGoodsConditions_G = false; //判断是否存在除查询条件主商品外的其它商品条件
-
 
             DataRow[] rows2;
 
@@ -1020,21 +1011,18 @@ namespace Torvoza.Fgs.DAL
                         case "m_c_outcustomer_id":
                             if (!columnNames.Contains(columnName))
                             {
-                                existsConditionGoodsTable = true;
                                 sb.AppendLine(" AND EXISTS( SELECT 1 FROM [" + readTableName + "] WHERE ID = 'M_C_OutCustomer_ID' AND DATA = a.ToutShop)");
                             }
                             break;
                         case "m_c_incustomer_id":
                             if (!columnNames.Contains(columnName))
                             {
-                                existsConditionGoodsTable = true;
                                 sb.AppendLine(" AND EXISTS( SELECT 1 FROM [" + readTableName + "] WHERE ID = 'M_C_InCustomer_ID' AND DATA = a.TinShop)");
                             }
                             break;
                         case "m_g_goods_no":
                             if (!columnNames.Contains(columnName))
                             {
-                                existsConditionGoodsTable = true;
                                 conditionGoodsTable = readTableName;
                                 sb.AppendLine(" AND EXISTS( SELECT 1 FROM [" + readTableName + "] WHERE ID = 'M_G_Goods_No' AND DATA = b.Goods_No)");
                             }
@@ -1144,10 +1132,7 @@ namespace Torvoza.Fgs.DAL
             //更新订单状态
             if (!string.IsNullOrEmpty(orderID))
             {
-                StringBuilder sbOrder = new StringBuilder();
-                sbOrder.Clear();
-                sbOrder.Append("pn_SetOrderStatusByShopTout");
-                comm = db.GetSqlStringCommand(sbOrder.ToString());
+                comm = db.GetSqlStringCommand("pn_SetOrderStatusByShopTout");
                 comm.CommandType = CommandType.StoredProcedure;
 
                 db.AddInParameter(comm, "OrderID", DbType.AnsiString, orderID);
@@ -1276,7 +1261,6 @@ namespace Torvoza.Fgs.DAL
                 Log.Instance.SaveLog(string.Format("渠道调出生成应收,单据编号:{0}", shopToutID), "启用了:ShopToutStretchBuildYS");
                 return; 
             }
-            string groupId = System.Guid.NewGuid().ToString();
             bool multilevelAccounting = true;
             Torvoza.Common.Dal.Log.Instance.SaveLog(string.Format("渠道调出生成应收,单据编号:{0}", shopToutID), "是否多级核算:" + multilevelAccounting.ToString());
 
