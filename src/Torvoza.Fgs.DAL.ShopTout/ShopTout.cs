@@ -483,16 +483,16 @@ namespace Torvoza.Fgs.DAL
         /// <summary>
         /// 查询查询条件表为条件对此据行统汇计据(修改Quantity)
         /// </summary>
-        /// <param name="dtFindCondtion">查询条件表</param>
+        /// <param name="dtFindCondition">查询条件表</param>
         /// <param name="findTable">需要更新统计数量的查询结果临时表名</param>
-        protected static void CalcFindBillInformation(Database db, DbConnection conn, DataTable dtFindCondtion, string findTable, string conditionGoodsTable)
+        protected static void CalcFindBillInformation(Database db, DbConnection conn, DataTable dtFindCondition, string findTable, string conditionGoodsTable)
         {
             DbCommand comm = null;
             StringBuilder sb = new StringBuilder();
             int isSearchByGoods = 0;
-            DataGenerateSQL.GetValue(dtFindCondtion, "IsSearchByGoods", ref isSearchByGoods);
+            DataGenerateSQL.GetValue(dtFindCondition, "IsSearchByGoods", ref isSearchByGoods);
             string Goods_no = "";
-            DataGenerateSQL.GetValue(dtFindCondtion, "Goods_No", ref Goods_no);
+            DataGenerateSQL.GetValue(dtFindCondition, "Goods_No", ref Goods_no);
 
             if (isSearchByGoods == 0 || (string.IsNullOrEmpty(conditionGoodsTable) && string.IsNullOrWhiteSpace(Goods_no)))
             {
@@ -804,7 +804,7 @@ namespace Torvoza.Fgs.DAL
             StringBuilder sb = new StringBuilder();
 
             DataTable dtFindCondition = dsFindCondition.Tables[0];
-            string readTableName = DatabaseService.DataTableToSqlTmpTable(db, conn, dsFindCondition.Tables[0]);
+            string conditionTableName = DatabaseService.DataTableToSqlTmpTable(db, conn, dsFindCondition.Tables[0]);
             string relativeTempTable = DatabaseService.NewTempTableName();
 
             DataRow[] rows2;
@@ -1011,20 +1011,20 @@ namespace Torvoza.Fgs.DAL
                         case "m_c_outcustomer_id":
                             if (!columnNames.Contains(columnName))
                             {
-                                sb.AppendLine(" AND EXISTS( SELECT 1 FROM [" + readTableName + "] WHERE ID = 'M_C_OutCustomer_ID' AND DATA = a.ToutShop)");
+                                sb.AppendLine(" AND EXISTS( SELECT 1 FROM [" + conditionTableName + "] WHERE ID = 'M_C_OutCustomer_ID' AND DATA = a.ToutShop)");
                             }
                             break;
                         case "m_c_incustomer_id":
                             if (!columnNames.Contains(columnName))
                             {
-                                sb.AppendLine(" AND EXISTS( SELECT 1 FROM [" + readTableName + "] WHERE ID = 'M_C_InCustomer_ID' AND DATA = a.TinShop)");
+                                sb.AppendLine(" AND EXISTS( SELECT 1 FROM [" + conditionTableName + "] WHERE ID = 'M_C_InCustomer_ID' AND DATA = a.TinShop)");
                             }
                             break;
                         case "m_g_goods_no":
                             if (!columnNames.Contains(columnName))
                             {
-                                conditionGoodsTable = readTableName;
-                                sb.AppendLine(" AND EXISTS( SELECT 1 FROM [" + readTableName + "] WHERE ID = 'M_G_Goods_No' AND DATA = b.Goods_No)");
+                                conditionGoodsTable = conditionTableName;
+                                sb.AppendLine(" AND EXISTS( SELECT 1 FROM [" + conditionTableName + "] WHERE ID = 'M_G_Goods_No' AND DATA = b.Goods_No)");
                             }
                             break;
                     }
@@ -1281,11 +1281,11 @@ namespace Torvoza.Fgs.DAL
 
             int existsTsfOutYSCount = 0;
             string ysFromTableName = string.Empty;
-            string yyTempTable = DatabaseService.NewTempTableName();
-            string yyTempTableGoods = DatabaseService.NewTempTableName();
-            string tToupTable = DatabaseService.NewTempTableName();
+            string accountingTempTable = DatabaseService.NewTempTableName();
+            string accountingListTempTable = DatabaseService.NewTempTableName();
+            string accountingDataTable = DatabaseService.NewTempTableName();
             string priceGoodsTable = DatabaseService.NewTempTableName();
-            string yyTempTableGoodsPrice = DatabaseService.NewTempTableName();
+            string goodsPriceTempTable = DatabaseService.NewTempTableName();
             //查找调出调入的上级渠道,注明调出/调入标准
             
             ysFromTableName = SelectParentChannel(db, conn, comm, trans, frmCustomer_ID, toCustomer_ID, "cus.Customer_ID");
@@ -1350,7 +1350,7 @@ namespace Torvoza.Fgs.DAL
                     sb.Clear();
                     sb.AppendLine(" SELECT IDENTITY(INT,1,1) As ID, 'ShopTout' As ModuleID, @ShopToutID As BillID, C.AccountingType, C.RegistrationID, C.PriceType, A.ToutShop, A.TinShop,");
                     sb.AppendLine("        B.Goods_No, CASE C.AccountingType WHEN 2 THEN B.BalancePrice ELSE B.InPrice END UnitPrice, B.Quantity, CASE C.AccountingType WHEN 2 THEN B.BalancePrice ELSE B.InPrice END * B.Quantity As Amount");
-                    sb.AppendLine(" INTO [" + tToupTable + "]");
+                    sb.AppendLine(" INTO [" + accountingDataTable + "]");
                     sb.AppendLine(" FROM ShopTout A");
                     sb.AppendLine("     INNER JOIN ShopToutGoods B ON A.ShopToutID = B.ShopToutID");
                     sb.AppendLine("     INNER JOIN Accounting C ON C.ModuleID = @AccountModuleID AND @OriginalBillNo = C.BillID");
@@ -1372,7 +1372,7 @@ namespace Torvoza.Fgs.DAL
                 sb.Clear();
                 sb.AppendLine(" SELECT IDENTITY(INT,1,1) As ID, 'ShopTout' As ModuleID, @ShopToutID As BillID, C.AccountingType, C.RegistrationID, C.PriceType, A.ToutShop, A.TinShop,");
                 sb.AppendLine("        B.Goods_No, CASE C.AccountingType WHEN 2 THEN B.BalancePrice ELSE B.InPrice END UnitPrice, B.Quantity, CASE C.AccountingType WHEN 2 THEN B.BalancePrice ELSE B.InPrice END * B.Quantity As Amount");
-                sb.AppendLine(" INTO [" + tToupTable + "]");
+                sb.AppendLine(" INTO [" + accountingDataTable + "]");
                 sb.AppendLine(" FROM ShopTout A");
                 sb.AppendLine("     INNER JOIN ShopToutGoods B ON A.ShopToutID = B.ShopToutID");
                 sb.AppendLine("     INNER JOIN Accounting C ON C.ModuleID = @AccountModuleID AND A.ShopApplyoutID = C.BillID");
@@ -1385,7 +1385,7 @@ namespace Torvoza.Fgs.DAL
                 comm.ExecuteNonQuery();
 
                 sb.Clear();
-                sb.AppendLine("SELECT COUNT(1) FROM [" + tToupTable + "]");
+                sb.AppendLine("SELECT COUNT(1) FROM [" + accountingDataTable + "]");
                 comm = db.GetSqlStringCommand(sb.ToString());
                 comm.Transaction = trans;
                 comm.Connection = conn;
@@ -1396,12 +1396,12 @@ namespace Torvoza.Fgs.DAL
             if (!existsOriginalYS && existsTsfOutYSCount == 0)
             {
                 Log.Instance.SaveLog(string.Format("渠道调出生成应收,单据编号:{0}", shopToutID), "未引用渠道调出通知");
-                tToupTable = DatabaseService.NewTempTableName();
+                accountingDataTable = DatabaseService.NewTempTableName();
                 sb.Clear();
                 sb.AppendLine("");
                 sb.AppendLine(" SELECT IDENTITY(INT,1,1) As ID, 'ShopTout' As ModuleID, @ShopToutID As BillID, CASE C.AccountingName WHEN '应收减少' THEN 2 ELSE 1 END AS AccountingType, C.Customer_ID AS RegistrationID, CASE C.AccountingName WHEN '应收减少' THEN ISNULL(A.LoadOutMode,'补货') ELSE ISNULL(A.LoadInMode,'补货') END AS PriceType, A.ToutShop, A.TinShop,");
                 sb.AppendLine("        B.Goods_No, CASE C.AccountingName WHEN '应收减少' THEN B.BalancePrice ELSE B.InPrice END UnitPrice, B.Quantity, CASE C.AccountingName WHEN '应收减少' THEN B.BalancePrice ELSE B.InPrice END * B.Quantity As Amount");
-                sb.AppendLine(" INTO [" + tToupTable + "]");
+                sb.AppendLine(" INTO [" + accountingDataTable + "]");
                 sb.AppendLine(" FROM ShopTout A");
                 sb.AppendLine("     INNER JOIN ShopToutGoods B ON A.ShopToutID = B.ShopToutID");
                 sb.AppendLine("     INNER JOIN [" + ysFromTableName + "] C ON A.ShopToutID = C.ShopToutID ");
@@ -1424,8 +1424,8 @@ namespace Torvoza.Fgs.DAL
             sb.AppendLine(" DECLARE @PriceType VARCHAR(50)");
             sb.AppendLine(" DECLARE @ToutShop VARCHAR(50)");
             sb.AppendLine(" DECLARE @TinShop VARCHAR(50)");
-            sb.AppendLine(" DECLARE pcursor CURSOR FOR SELECT ID,RegistrationID,PriceType, ToutShop, TinShop FROM [" + tToupTable + "]");
-            sb.AppendLine(" SELECT DISTINCT Goods_No INTO [" + priceGoodsTable + "] FROM [" + tToupTable + "]");
+            sb.AppendLine(" DECLARE pcursor CURSOR FOR SELECT ID,RegistrationID,PriceType, ToutShop, TinShop FROM [" + accountingDataTable + "]");
+            sb.AppendLine(" SELECT DISTINCT Goods_No INTO [" + priceGoodsTable + "] FROM [" + accountingDataTable + "]");
             sb.AppendLine(" OPEN pcursor");
             sb.AppendLine(" FETCH NEXT FROM pcursor INTO @ID,@RegistrationID,@PriceType,@ToutShop,@TinShop");
             sb.AppendLine(" WHILE @@FETCH_STATUS = 0");
@@ -1436,22 +1436,22 @@ namespace Torvoza.Fgs.DAL
             sb.AppendLine("         FETCH NEXT FROM pcursor INTO @ID, @RegistrationID, @PriceType, @ToutShop, @TinShop");
             sb.AppendLine("         CONTINUE");
             sb.AppendLine("     END");
-            sb.AppendLine("     EXEC p_GetPriceByBatch @Customer_ID=@RegistrationID,@GoodsTable='" + priceGoodsTable + "',@DataTable='" + yyTempTableGoodsPrice + "'");
+            sb.AppendLine("     EXEC p_GetPriceByBatch @Customer_ID=@RegistrationID,@GoodsTable='" + priceGoodsTable + "',@DataTable='" + goodsPriceTempTable + "'");
             sb.AppendLine("     IF @PriceType='补货'");
             sb.AppendLine("         UPDATE A SET A.UnitPrice = B.BuPrice, A.Amount = B.BuPrice * A.Quantity");
-            sb.AppendLine("         FROM [" + tToupTable + "] A INNER JOIN [" + yyTempTableGoodsPrice + "] B ON A.Goods_No = B.Goods_No");
+            sb.AppendLine("         FROM [" + accountingDataTable + "] A INNER JOIN [" + goodsPriceTempTable + "] B ON A.Goods_No = B.Goods_No");
             sb.AppendLine("         WHERE A.ID = @ID");
             sb.AppendLine("     IF @PriceType='铺货'");
             sb.AppendLine("         UPDATE A SET A.UnitPrice = B.PuPrice, A.Amount = B.PuPrice * A.Quantity");
-            sb.AppendLine("         FROM [" + tToupTable + "] A INNER JOIN [" + yyTempTableGoodsPrice + "] B ON A.Goods_No = B.Goods_No");
+            sb.AppendLine("         FROM [" + accountingDataTable + "] A INNER JOIN [" + goodsPriceTempTable + "] B ON A.Goods_No = B.Goods_No");
             sb.AppendLine("         WHERE A.ID = @ID");
             sb.AppendLine("     IF @PriceType='期货'");
             sb.AppendLine("         UPDATE A SET A.UnitPrice = B.QiPrice, A.Amount = B.QiPrice * A.Quantity");
-            sb.AppendLine("         FROM [" + tToupTable + "] A INNER JOIN [" + yyTempTableGoodsPrice + "] B ON A.Goods_No = B.Goods_No");
+            sb.AppendLine("         FROM [" + accountingDataTable + "] A INNER JOIN [" + goodsPriceTempTable + "] B ON A.Goods_No = B.Goods_No");
             sb.AppendLine("         WHERE A.ID = @ID");
             sb.AppendLine("     IF @PriceType='买断'");
             sb.AppendLine("         UPDATE A SET A.UnitPrice = B.MaiPrice, A.Amount= B.MaiPrice * A.Quantity");
-            sb.AppendLine("         FROM [" + tToupTable + "] A INNER JOIN [" + yyTempTableGoodsPrice + "] B ON A.Goods_No = B.Goods_No\n");
+            sb.AppendLine("         FROM [" + accountingDataTable + "] A INNER JOIN [" + goodsPriceTempTable + "] B ON A.Goods_No = B.Goods_No\n");
             sb.AppendLine("         WHERE  a.ID=@ID");
             sb.AppendLine(" FETCH NEXT FROM pcursor INTO @ID, @RegistrationID, @PriceType, @ToutShop, @TinShop");
             sb.AppendLine(" END");
@@ -1463,7 +1463,7 @@ namespace Torvoza.Fgs.DAL
             {
                 sb.AppendLine();
                 sb.AppendLine("     UPDATE A SET A.UnitPrice = ISNULL(C.Price,0), A.Amount = ISNULL(C.Price,0) * ISNULL(A.Quantity,0)");
-                sb.AppendLine(string.Format("   FROM [{0}] a", tToupTable));
+                sb.AppendLine(string.Format("   FROM [{0}] a", accountingDataTable));
                 sb.AppendLine("   INNER JOIN Accounting B ON A.AccountingType = B.AccountingType AND A.RegistrationID = B.RegistrationID AND B.BillID = @ShopApplyOutID AND B.ModuleID = 'ShopApplyOut' AND A.PriceType = B.PriceType");
                 sb.AppendLine("   INNER JOIN AccountingList C ON B.AccountingID = C.AccountingID AND A.Goods_No = C.Goods_No");
                 sb.AppendLine("   WHERE A.RegistrationID <> A.ToutShop AND A.RegistrationID <> A.TinShop");
@@ -1473,7 +1473,7 @@ namespace Torvoza.Fgs.DAL
             {
                 sb.AppendLine();
                 sb.AppendLine("     UPDATE A SET A.UnitPrice = ISNULL(C.Price,0), A.Amount = ISNULL(C.Price,0) * ISNULL(A.Quantity,0)");
-                sb.AppendLine(string.Format("   FROM [{0}] a", tToupTable));
+                sb.AppendLine(string.Format("   FROM [{0}] a", accountingDataTable));
                 sb.AppendLine("   INNER JOIN Accounting B ON A.AccountingType = B.AccountingType AND A.RegistrationID = B.RegistrationID AND B.BillID = @OriginalBillNo AND B.ModuleID = 'ShopTout' AND A.PriceType = B.PriceType");
                 sb.AppendLine("   INNER JOIN AccountingList C ON B.AccountingID = C.AccountingID AND A.Goods_No = C.Goods_No");
                 sb.AppendLine("   WHERE A.RegistrationID <> A.ToutShop AND A.RegistrationID <> A.TinShop");
@@ -1487,22 +1487,22 @@ namespace Torvoza.Fgs.DAL
             sb.AppendLine(";WITH cteData ");
             sb.AppendLine("AS (");
             sb.AppendLine("    SELECT DISTINCT ModuleID, BillID, ISNULL(AccountingType,0) AS AccountingType,ISNULL(RegistrationID,'') AS RegistrationID,ISNULL(PriceType,'') AS PriceType ");
-            sb.AppendLine("    FROM [" + tToupTable + "] A ");
+            sb.AppendLine("    FROM [" + accountingDataTable + "] A ");
             sb.AppendLine(")");
-            sb.AppendLine("SELECT NEWID() AS AccountingID, * INTO [" + yyTempTable + "] FROM cteData ");
+            sb.AppendLine("SELECT NEWID() AS AccountingID, * INTO [" + accountingTempTable + "] FROM cteData ");
             sb.AppendLine("");
             sb.AppendLine("SELECT A.AccountingID, B.Goods_No, B.UnitPrice,B.Quantity, B.Amount ");
-            sb.AppendLine("INTO [" + yyTempTableGoods + "] ");
-            sb.AppendLine("FROM [" + yyTempTable + "] A ");
-            sb.AppendLine("INNER JOIN [" + tToupTable + "] B ON A.ModuleID = B.ModuleID AND A.AccountingType = B.AccountingType AND A.BillID = B.BillID AND A.RegistrationID = B.RegistrationID AND A.PriceType = B.PriceType");
+            sb.AppendLine("INTO [" + accountingListTempTable + "] ");
+            sb.AppendLine("FROM [" + accountingTempTable + "] A ");
+            sb.AppendLine("INNER JOIN [" + accountingDataTable + "] B ON A.ModuleID = B.ModuleID AND A.AccountingType = B.AccountingType AND A.BillID = B.BillID AND A.RegistrationID = B.RegistrationID AND A.PriceType = B.PriceType");
             sb.AppendLine("");
             sb.AppendLine("INSERT INTO Accounting(AccountingID,ModuleID,BillID,AccountingType,RegistrationID,PriceType)");
             sb.AppendLine("SELECT AccountingID,'ShopTout',A.BillID,A.AccountingType,A.RegistrationID,A.PriceType");
-            sb.AppendLine("FROM [" + yyTempTable + "] A ");
+            sb.AppendLine("FROM [" + accountingTempTable + "] A ");
             sb.AppendLine("");
             sb.AppendLine("INSERT INTO AccountingList(AccountingID,Goods_No,Price,Quantity,Amount)");
             sb.AppendLine("SELECT A.AccountingID,A.Goods_No,ISNULL(A.UnitPrice,0), ISNULL(A.Quantity,0), ISNULL(A.UnitPrice,0)*ISNULL(A.Quantity,0)");
-            sb.AppendLine("FROM [" + yyTempTableGoods + "] A ");
+            sb.AppendLine("FROM [" + accountingListTempTable + "] A ");
             comm = db.GetSqlStringCommand(sb.ToString());
             db.AddInParameter(comm, "ShopToutID", DbType.AnsiString, shopToutID);
             db.AddInParameter(comm, "Customer_ID", DbType.AnsiString, customer_id);
@@ -2176,11 +2176,11 @@ namespace Torvoza.Fgs.DAL
         {
             DataSet ret = null;
 
-            string condtionListTableName = string.Empty;
+            string conditionListTableName = string.Empty;
             string condListTableNameSz = string.Empty;
 
             StringBuilder sb = new StringBuilder();
-            string sizeFileds = Generic.GetListSizeString(true);
+            string sizeFields = Generic.GetListSizeString(true);
 
             string shopApplyOutTable = Generic.GetTempTableName();
             string shopApplyOutTableSized = Generic.GetTempTableName();
@@ -2193,11 +2193,11 @@ namespace Torvoza.Fgs.DAL
                 conn.Open();
 
                 if (dsData != null)
-                    condtionListTableName = DatabaseService.DataTableToSqlTmpTable(db, conn, dsData.Tables[0]);
+                    conditionListTableName = DatabaseService.DataTableToSqlTmpTable(db, conn, dsData.Tables[0]);
 
                 //申请单
                 sb.Length = 0;
-                sb.AppendLine(" SELECT B.Goods_No, C.ColorID, C.Long, " + sizeFileds);
+                sb.AppendLine(" SELECT B.Goods_No, C.ColorID, C.Long, " + sizeFields);
                 sb.AppendLine(" INTO " + shopApplyOutTableSized);
                 sb.AppendLine(" FROM ShopApplyOut A");
                 sb.AppendLine("     INNER JOIN ShopApplyOutGoods B ON A.ShopApplyOutID = B.ShopApplyOutID");
@@ -2213,7 +2213,7 @@ namespace Torvoza.Fgs.DAL
 
                 //店铺调出单子项
                 sb.Length = 0;
-                sb.AppendLine(" SELECT B.Goods_No, C.ColorID, C.Long, " + sizeFileds);
+                sb.AppendLine(" SELECT B.Goods_No, C.ColorID, C.Long, " + sizeFields);
                 sb.AppendLine(" INTO " + shopToutTableSized);
                 sb.AppendLine(" FROM ShopTout A");
                 sb.AppendLine("     INNER JOIN ShopToutGoods B ON A.ShopToutID = B.ShopToutID");
@@ -2231,10 +2231,10 @@ namespace Torvoza.Fgs.DAL
 
 
                 //条件列表
-                if (!string.IsNullOrEmpty(condtionListTableName))
+                if (!string.IsNullOrEmpty(conditionListTableName))
                 {
                     condListTableNameSz = Generic.GetTempTableName();
-                    Generic.GetColDataFromSize(db, conn, condtionListTableName, condListTableNameSz);
+                    Generic.GetColDataFromSize(db, conn, conditionListTableName, condListTableNameSz);
                 }
 
                 string groupTable = Generic.GetTempTableName();
@@ -2415,7 +2415,7 @@ namespace Torvoza.Fgs.DAL
         {
             DbCommand comm;
 
-            string sizeQuantityFieldType = "0";
+            string sizeFieldsSum = "0";
 
             int sizeCount = Generic.GetMaxSizeCount();
             StringBuilder sb = new StringBuilder();
@@ -2468,11 +2468,11 @@ namespace Torvoza.Fgs.DAL
 
                     for (int i = 1; i <= sizeCount; i++)
                     {
-                        sizeQuantityFieldType += string.Format("+ISNULL(S{0},0)", i.ToString());
+                        sizeFieldsSum += string.Format("+ISNULL(S{0},0)", i.ToString());
                     }
                     sb.Clear();
                     sb.AppendLine("SELECT '出货' AS BillType, Mode AS PriceType, A.DeliveryID AS BillID, A.Manual_ID, Delivery_Date AS BillDate ");
-                    sb.AppendFormat("    , B.Goods_No, C.ColorID, D.Color, C.Long, {0}, ({1}) AS Quantity  \n", SizeField.GetSizeField(sizeCount, string.Empty, string.Empty), sizeQuantityFieldType);
+                    sb.AppendFormat("    , B.Goods_No, C.ColorID, D.Color, C.Long, {0}, ({1}) AS Quantity  \n", SizeField.GetSizeField(sizeCount, string.Empty, string.Empty), sizeFieldsSum);
                     sb.AppendLine("      ,B.Discount, B.BalancePrice AS UnitPrice, B.UnitPrice AS BalancePrice, A.Remark");
                     sb.AppendLine("FROM Delivery A ");
                     sb.AppendLine("INNER JOIN DeliveryGoods B ON A.DeliveryID = B.DeliveryID ");
