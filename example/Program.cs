@@ -32,7 +32,7 @@ namespace Example
 
     /// <summary>
     /// The host's part: the config names the database, then the schema and a little data are made,
-    /// HttpContext.Current is set as ASP.NET would, and the main jobs are called.
+    /// HttpContext.Current is set as ASP.NET would, and the main operations are called.
     /// </summary>
     public class Program
     {

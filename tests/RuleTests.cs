@@ -8,7 +8,7 @@ using static Torvoza.Fgs.DAL.Tests.TestDatabase;
 namespace Torvoza.Fgs.DAL.Tests
 {
     /// <summary>
-    /// The rules that the jobs rest on: references to an apply-out notice, accounting on post, the load-in built on post, paging
+    /// The rules that the operations rest on: references to an apply-out notice, accounting on post, the load-in built on post, paging
     /// </summary>
     public class RuleTests
     {

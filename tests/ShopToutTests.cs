@@ -10,7 +10,7 @@ using static Torvoza.Fgs.DAL.Tests.TestDatabase;
 namespace Torvoza.Fgs.DAL.Tests
 {
     /// <summary>
-    /// One test a job of ShopTout, ShopToutFind and ShopToutExtendObject
+    /// One test for each operation of ShopTout, ShopToutFind and ShopToutExtendObject
     /// </summary>
     public class ShopToutTests
     {
