@@ -166,8 +166,8 @@ namespace SqlServer
                     ExecDelete(s, scope);
                     break;
                 case CreateTableStatement s:
-                    Translator table = new Translator(s, scope, true);
-                    NonQuery(table.Emit(s), table, scope);
+                    Translator tableTranslator = new Translator(s, scope, true);
+                    NonQuery(tableTranslator.Emit(s), tableTranslator, scope);
                     break;
                 case CreateViewStatement s:
                     ExecCreateView(s, scope);
@@ -176,10 +176,10 @@ namespace SqlServer
                     ExecCreateProcedure(s);
                     break;
                 case AlterTableAddTableElementStatement s:
-                    Translator alter = new Translator(s, scope, true);
+                    Translator alterTranslator = new Translator(s, scope, true);
                     foreach (ColumnDefinition column in s.Definition.ColumnDefinitions)
                     {
-                        NonQuery("ALTER TABLE " + alter.Emit(s.SchemaObjectName) + " ADD COLUMN " + alter.Emit(column), alter, scope);
+                        NonQuery("ALTER TABLE " + alterTranslator.Emit(s.SchemaObjectName) + " ADD COLUMN " + alterTranslator.Emit(column), alterTranslator, scope);
                     }
                     break;
                 case AlterTableDropTableElementStatement s:

@@ -15,7 +15,6 @@ namespace SqlServer
     {
         private sealed class Rewrite
         {
-            public int First;
             public int Last;
             public Func<string> Text;
         }
@@ -130,7 +129,7 @@ namespace SqlServer
                 list = new List<Rewrite>();
                 rewrites.Add(first, list);
             }
-            list.Add(new Rewrite { First = first, Last = last, Text = text });
+            list.Add(new Rewrite { Last = last, Text = text });
         }
 
         private void Add(TSqlFragment fragment, Func<string> text)

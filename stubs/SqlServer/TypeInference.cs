@@ -10,8 +10,8 @@ namespace SqlServer
 {
     internal static class TypeInference
     {
-        /// <param name="column">the type of a column reference, or null when none is known</param>
-        public static SqlType Infer(ScalarExpression expression, Scope scope, Func<ColumnReferenceExpression, SqlType> column)
+        /// <param name="columnType">the type of a column reference, or null when none is known</param>
+        public static SqlType Infer(ScalarExpression expression, Scope scope, Func<ColumnReferenceExpression, SqlType> columnType)
         {
             switch (expression)
             {
@@ -32,13 +32,13 @@ namespace SqlServer
                 case GlobalVariableExpression global:
                     return SqlType.Of(SqlKind.Int);
                 case ColumnReferenceExpression reference:
-                    return column == null ? null : column(reference);
+                    return columnType == null ? null : columnType(reference);
                 case ParenthesisExpression parenthesis:
-                    return Infer(parenthesis.Expression, scope, column);
+                    return Infer(parenthesis.Expression, scope, columnType);
                 case UnaryExpression unary:
-                    return Infer(unary.Expression, scope, column);
+                    return Infer(unary.Expression, scope, columnType);
                 case BinaryExpression binary:
-                    return SqlType.Arithmetic(Operator(binary.BinaryExpressionType), Infer(binary.FirstExpression, scope, column), Infer(binary.SecondExpression, scope, column));
+                    return SqlType.Arithmetic(Operator(binary.BinaryExpressionType), Infer(binary.FirstExpression, scope, columnType), Infer(binary.SecondExpression, scope, columnType));
                 case CastCall cast:
                     return CastType(cast.DataType);
                 case ConvertCall convert:
@@ -56,7 +56,7 @@ namespace SqlServer
                         results.Add(when.ThenExpression);
                     }
                     results.Add(searched.ElseExpression);
-                    return Combine(results, scope, column);
+                    return Combine(results, scope, columnType);
                 case SimpleCaseExpression simple:
                     List<ScalarExpression> thens = new List<ScalarExpression>();
                     foreach (SimpleWhenClause when in simple.WhenClauses)
@@ -64,18 +64,18 @@ namespace SqlServer
                         thens.Add(when.ThenExpression);
                     }
                     thens.Add(simple.ElseExpression);
-                    return Combine(thens, scope, column);
+                    return Combine(thens, scope, columnType);
                 case CoalesceExpression coalesce:
-                    return Combine(coalesce.Expressions, scope, column);
+                    return Combine(coalesce.Expressions, scope, columnType);
                 case NullIfExpression nullIf:
-                    return Infer(nullIf.FirstExpression, scope, column);
+                    return Infer(nullIf.FirstExpression, scope, columnType);
                 case ScalarSubquery subquery:
                     QuerySpecification specification = subquery.QueryExpression as QuerySpecification;
                     if (specification == null || specification.SelectElements.Count != 1) return null;
                     SelectScalarExpression element = specification.SelectElements[0] as SelectScalarExpression;
                     return element == null ? null : Infer(element.Expression, scope, null);
                 case FunctionCall function:
-                    return FunctionType(function, scope, column);
+                    return FunctionType(function, scope, columnType);
             }
             return null;
         }
@@ -111,23 +111,23 @@ namespace SqlServer
         /// <summary>
         /// The type of results of which one is returned (CASE, COALESCE): NULLs aside, unknown when one is unknown
         /// </summary>
-        private static SqlType Combine(IList<ScalarExpression> expressions, Scope scope, Func<ColumnReferenceExpression, SqlType> column)
+        private static SqlType Combine(IList<ScalarExpression> expressions, Scope scope, Func<ColumnReferenceExpression, SqlType> columnType)
         {
             SqlType result = null;
             foreach (ScalarExpression expression in expressions)
             {
                 if (expression == null || expression is NullLiteral) continue;
-                SqlType type = Infer(expression, scope, column);
+                SqlType type = Infer(expression, scope, columnType);
                 if (type == null) return null;
                 result = SqlType.Combine(result, type);
             }
             return result;
         }
 
-        private static SqlType FunctionType(FunctionCall function, Scope scope, Func<ColumnReferenceExpression, SqlType> column)
+        private static SqlType FunctionType(FunctionCall function, Scope scope, Func<ColumnReferenceExpression, SqlType> columnType)
         {
             IList<ScalarExpression> p = function.Parameters;
-            SqlType first = p.Count > 0 ? Infer(p[0], scope, column) : null;
+            SqlType first = p.Count > 0 ? Infer(p[0], scope, columnType) : null;
             switch (function.FunctionName.Value.ToUpperInvariant())
             {
                 case "COUNT":
@@ -153,7 +153,7 @@ namespace SqlServer
                 case "ROUND":
                     return first;
                 case "ISNULL":
-                    if (p.Count > 0 && p[0] is NullLiteral) return p.Count > 1 ? Infer(p[1], scope, column) : null;
+                    if (p.Count > 0 && p[0] is NullLiteral) return p.Count > 1 ? Infer(p[1], scope, columnType) : null;
                     return first;
                 case "SUM":
                     if (first == null) return null;
